@@ -85,9 +85,12 @@ namespace com.fendador.entity {
 									functionCode = globBuffer.GetByte();
 									if(functionCode == 3){
 										// Code 3 carries 4+4+6+4+2+4+2+8 = 34 parameter bytes plus
-										// a 2-byte CRC, 36 in total; every other code carries only
+										// a 2-byte CRC, 36 in total; code 6 carries work mode and
+										// serial type plus the CRC, 4; every other code carries only
 										// the 2-byte CRC.
 										bodySize = 36;
+									}else if(functionCode == 6){
+										bodySize = 4;
 									}else{
 										bodySize = 2;
 									}
@@ -115,9 +118,6 @@ namespace com.fendador.entity {
 												netData.deviceid = ByteUtil.Byte2Long(longData);
 												break;
 											case 6:
-												// Code 6 reads 2 more bytes than its bodySize of 2
-												// covers, so this case reads past the amount checked
-												// at the top of state 2.
 												netData.workMode = globBuffer.GetByte();
 												netData.serialType = globBuffer.GetByte();
 												break;
