@@ -164,8 +164,9 @@ namespace SerialTool
             }
             else
             {
-                // Parsing and reprinting drops leading zeros, e.g. "007" is stored as "7".
-                MessageBoxEx.weight = int.Parse(MessageBoxEx.textBox_copy.Text).ToString();
+                // Parsing and reprinting drops leading zeros, e.g. "007" is stored as "7"; the box
+                // keeps digits and dots, so the dot is the decimal point, e.g. "12.5".
+                MessageBoxEx.weight = decimal.Parse(MessageBoxEx.textBox_copy.Text, System.Globalization.CultureInfo.InvariantCulture).ToString(System.Globalization.CultureInfo.InvariantCulture);
                 MessageBoxEx.CYReturnButton = DialogResult.OK;
                 MessageBoxEx.messageBoxEx.Dispose();
             }
