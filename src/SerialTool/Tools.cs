@@ -130,11 +130,11 @@ namespace SerialTool
                 {
                     data.gateWay = Parse(this.textGateway, IPAddress.Parse);
                     data.mask = Parse(this.textMask, IPAddress.Parse);
-                    data.mac = Parse(this.textMac, text => Array.ConvertAll(text.Split('-', ':'), part => Convert.ToByte(part, 16)));
-                    if (data.mac.Length != 6)
+                    data.mac = Parse(this.textMac, text =>
                     {
-                        throw new FormatException(this.textMac.Tag + "格式错误");
-                    }
+                        byte[] mac = Array.ConvertAll(text.Split('-', ':'), part => Convert.ToByte(part, 16));
+                        return mac.Length == 6 ? mac : throw new FormatException();
+                    });
                     data.localAddr = Parse(this.textLocalIp, IPAddress.Parse);
                     data.localPort = Parse(this.textLocalPort, ushort.Parse);
                 }
