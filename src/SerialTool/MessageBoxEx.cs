@@ -1,6 +1,7 @@
 using System;
 using System.ComponentModel;
 using System.Drawing;
+using System.Linq;
 using System.Windows.Forms;
 using System.Runtime.InteropServices;
 namespace SerialTool
@@ -71,12 +72,14 @@ namespace SerialTool
         private void textChanged(object sender, EventArgs e)
         {
             string text = "0123456789.";
-            // Removes a trailing character that is neither a digit nor a dot, e.g. "12a" becomes
-            // "12", then puts the caret back at the end. The removal raises TextChanged again,
-            // which stops once the last character is valid or the text is empty.
-            if (MessageBoxEx.textBox_copy.Text.Length > 0 && !text.Contains(MessageBoxEx.textBox_copy.Text.Substring(MessageBoxEx.textBox_copy.Text.Length - 1, 1)))
+            string typed = MessageBoxEx.textBox_copy.Text;
+            // Keeps the digits and the first dot, e.g. "12a" becomes "12" and a pasted "1a2.3.4"
+            // becomes "12.34", then puts the caret back at the end. The change raises TextChanged
+            // again, which then finds nothing to drop.
+            string kept = new string(typed.Where((c, i) => text.IndexOf(c) >= 0 && (c != '.' || typed.IndexOf('.') == i)).ToArray());
+            if (kept != typed)
             {
-                MessageBoxEx.textBox_copy.Text = MessageBoxEx.textBox_copy.Text.Substring(0, MessageBoxEx.textBox_copy.Text.Length - 1);
+                MessageBoxEx.textBox_copy.Text = kept;
                 MessageBoxEx.textBox_copy.Select(MessageBoxEx.textBox_copy.Text.Length, 0);
                 MessageBoxEx.textBox_copy.ScrollToCaret();
             }
@@ -144,20 +147,23 @@ namespace SerialTool
                 MessageBoxEx.textBox_copy.Visible = true;
                 MessageBoxEx.label_context_copy.Top -= MessageBoxEx.textBox_copy.Height;
             }
+            // Closed by the system rather than a button, the box answers No, as its close label does.
+            MessageBoxEx.CYReturnButton = DialogResult.No;
             MessageBoxEx.messageBoxEx.ShowDialog();
+            MessageBoxEx.messageBoxEx.Dispose();
             // Number mode lasts for one call, so callers set model to 1 before each number prompt.
             MessageBoxEx.model = 0;
             return MessageBoxEx.CYReturnButton;
         }
         private void button1_Click(object sender, EventArgs e)
         {
-            // In number mode an empty box answers No and leaves weight unchanged.
+            // In number mode a box with no digit answers No and leaves weight unchanged.
             if (MessageBoxEx.model == 0)
             {
                 MessageBoxEx.CYReturnButton = DialogResult.OK;
                 MessageBoxEx.messageBoxEx.Dispose();
             }
-            else if (MessageBoxEx.model == 1 && MessageBoxEx.textBox_copy.Text.Equals(""))
+            else if (MessageBoxEx.model == 1 && MessageBoxEx.textBox_copy.Text.Trim('.').Equals(""))
             {
                 MessageBoxEx.CYReturnButton = DialogResult.No;
                 MessageBoxEx.messageBoxEx.Dispose();

@@ -262,6 +262,8 @@ namespace SerialTool
             this.textRemoteIp = this.Add("远程IP", 230, 45, new TextBox());
             this.textRemotePort = this.Add("远程端口", 230, 73, new TextBox());
             this.comboRate = this.Add("网关波特率", 230, 101, RateBox("9600"));
+            // Write sends the gateway's rate as the halvings of rate/2400, which give 57600 the code of 38400.
+            this.comboRate.Items.Remove("57600");
             this.textWorkMode = this.Add("工作模式", 230, 129, new TextBox());
             this.textSerialType = this.Add("串口类型", 230, 157, new TextBox());
             // One box per command bit of NetData.code, in the order Write sends them.

@@ -26,6 +26,14 @@ namespace SerialTool.Tests
 
             Rig.OnDialog(box => Click(box, "button1"));
             Assert.Equal(DialogResult.OK, MessageBoxEx.Show("问题", "提示", MessageBoxEx.MyButtons.OKCancel));
+            MessageBoxEx closed = null;
+            Rig.OnDialog(box =>
+            {
+                closed = box;
+                box.Close();
+            });
+            Assert.Equal(DialogResult.No, MessageBoxEx.Show("问题", "提示", MessageBoxEx.MyButtons.OKCancel));
+            Assert.True(closed.IsDisposed);
             Rig.OnDialog(box => Click(box, "button2"));
             Assert.Equal(DialogResult.No, MessageBoxEx.Show("问题", "提示", MessageBoxEx.MyButtons.OKCancel));
             Rig.OnDialog(box =>

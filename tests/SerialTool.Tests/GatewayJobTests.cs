@@ -99,6 +99,24 @@ namespace SerialTool.Tests
         }
 
         [Fact]
+        public void EachGatewayRateTheWindowOffersSendsAnIndexOfItsOwn()
+        {
+            using (Rig rig = new Rig())
+            {
+                Tools t = rig.Tools;
+                System.Collections.Generic.HashSet<int> sent = new System.Collections.Generic.HashSet<int>();
+                t.checks[4].Checked = true;
+                foreach (object rate in t.comboRate.Items)
+                {
+                    t.comboRate.SelectedItem = rate;
+                    t.buttonSend.PerformClick();
+                    Rig.Pump(() => t.buttonSend.Enabled);
+                    Assert.True(sent.Add(rig.Gateway.BaudIndex), rate + " sends another rate's index");
+                }
+            }
+        }
+
+        [Fact]
         public void SetWorkModeIsReadBack()
         {
             using (Rig rig = new Rig())

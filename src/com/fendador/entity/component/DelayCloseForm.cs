@@ -18,6 +18,7 @@ public class DelayCloseForm : Form {
     }
 
     private void timer1_Tick(Object sender, EventArgs e) {
+        ((Timer)sender).Dispose();
         Close();
     }
 
