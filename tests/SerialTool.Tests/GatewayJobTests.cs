@@ -148,6 +148,32 @@ namespace SerialTool.Tests
             }
         }
 
+        /// <summary>The answer is read before Write reaches its wait, as on a busy machine.</summary>
+        [Fact]
+        public void AnAnswerReadBeforeWriteWaitsEndsTheWait()
+        {
+            using (Rig rig = new Rig())
+            {
+                string shown = null;
+                System.Windows.Forms.Timer errors = Rig.OnDialog(box =>
+                {
+                    shown = box.Controls["label_context"].Text;
+                    ((Button)box.Controls["button1"]).PerformClick();
+                });
+                rig.Tools.checks[3].Checked = true;
+                lock (rig.Tools.handler)
+                {
+                    rig.Tools.buttonSend.PerformClick();
+                    System.DateTime end = System.DateTime.Now.AddSeconds(1);
+                    Rig.Pump(() => System.DateTime.Now > end);
+                }
+                Rig.Pump(() => rig.Tools.buttonSend.Enabled);
+                errors.Stop();
+                Assert.Null(shown);
+                Assert.Equal("192.168.1.1", rig.Tools.textGateway.Text);
+            }
+        }
+
         [Fact]
         public void AFieldThatDoesNotParseShowsItsErrorAndSendsNothing()
         {

@@ -150,8 +150,8 @@ namespace com.fendador.entity {
 		/// <summary>
 		/// Each set bit in data.code sends one command in a fixed order: bit 24 device id, 23 local
 		/// network, 22 remote server, 21 read parameters, 20 baud rate, 15 read mode, 14 set mode.
-		/// After each command it waits up to timeout ms for a Pulse on this object, then sleeps 100
-		/// ms.
+		/// Each command is sent while it holds this object's lock, so the answer's Pulse can't come
+		/// before its wait; it then waits up to timeout ms for that Pulse, then sleeps 100 ms.
 		/// </summary>
 		public void Write(NetData data){
 			if((data.code & (1<<24)) >0)
@@ -167,8 +167,8 @@ namespace com.fendador.entity {
 				writeHelper.Write(item);
 				writeHelper.Write(ByteUtil.Short2Byte((short)ByteUtil.CRC16(item,0,item.Length)));
 				item = writeHelper.Result();
-				this.Write(item);
 				lock(this){
+					this.Write(item);
 					if(!Monitor.Wait(this,timeout)){
 						tools.Err("设置网关编号超时");
 					}else{
@@ -192,8 +192,8 @@ namespace com.fendador.entity {
 				writeHelper.Write(ByteUtil.Short2Byte((short)ByteUtil.CRC16(item,0,item.Length)));
 				item = writeHelper.Result();
 
-				this.Write(item);
 				lock(this){
+					this.Write(item);
 					if(!Monitor.Wait(this,timeout)){
 						tools.Err("设置本地网络参数超时");
 					}else{
@@ -213,8 +213,8 @@ namespace com.fendador.entity {
 				writeHelper.Write(item);
 				writeHelper.Write(ByteUtil.Short2Byte((short)ByteUtil.CRC16(item,0,item.Length)));
 				item = writeHelper.Result();
-				this.Write(item);
 				lock(this){
+					this.Write(item);
 					if(!Monitor.Wait(this,timeout)){
 						tools.Err("设置远程网络参数超时");
 					}else{
@@ -233,8 +233,8 @@ namespace com.fendador.entity {
 				writeHelper.Write(ByteUtil.Short2Byte((short)ByteUtil.CRC16(item,0,item.Length)));
 				item = writeHelper.Result();
 
-				this.Write(item);
 				lock(this){
+					this.Write(item);
 					if(!Monitor.Wait(this,timeout)){
 						tools.Err("读取参数超时");
 					}else{
@@ -267,8 +267,8 @@ namespace com.fendador.entity {
 				writeHelper.Write(ByteUtil.Short2Byte((short)ByteUtil.CRC16(item,0,item.Length)));
 				item = writeHelper.Result();
 
-				this.Write(item);
 				lock(this){
+					this.Write(item);
 					if(!Monitor.Wait(this,timeout)){
 						tools.Err("设置波特率超时");
 					}else{
@@ -287,8 +287,8 @@ namespace com.fendador.entity {
 				writeHelper.Write(ByteUtil.Short2Byte((short)ByteUtil.CRC16(item,0,item.Length)));
 				item = writeHelper.Result();
 
-				this.Write(item);
 				lock(this){
+					this.Write(item);
 					if(!Monitor.Wait(this,timeout)){
 						tools.Err("读取参数超时");
 					}else{
@@ -308,9 +308,9 @@ namespace com.fendador.entity {
 				writeHelper.Write(item);
 				writeHelper.Write(ByteUtil.Short2Byte((short)ByteUtil.CRC16(item,0,item.Length)));
 				item = writeHelper.Result();
-				this.Write(item);
 				
 			    lock(this){
+					this.Write(item);
 					if(!Monitor.Wait(this,timeout)){
 						tools.Err("设置参数超时");
 						// Unlike the other steps, a timeout here returns, though this is already
