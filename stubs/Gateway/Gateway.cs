@@ -1,5 +1,5 @@
 // Stand-in for the serial-to-network gateway, a device: it opens a pseudo-terminal pair, prints the
-// port path to give SerialTool, and answers SET: frames as the gateway does (../shared/JOBS.md).
+// port path to give SerialTool, and answers SET: frames as the gateway does.
 using System;
 using System.Collections.Generic;
 using System.Runtime.InteropServices;
