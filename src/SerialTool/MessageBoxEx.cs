@@ -71,12 +71,12 @@ namespace SerialTool
         }
         private void textChanged(object sender, EventArgs e)
         {
-            string text = "0123456789.";
+            string allowed = "0123456789.";
             string typed = MessageBoxEx.textBox_copy.Text;
             // Keeps the digits and the first dot, e.g. "12a" becomes "12" and a pasted "1a2.3.4"
             // becomes "12.34", then puts the caret back at the end. The change raises TextChanged
             // again, which then finds nothing to drop.
-            string kept = new string(typed.Where((c, i) => text.IndexOf(c) >= 0 && (c != '.' || typed.IndexOf('.') == i)).ToArray());
+            string kept = new string(typed.Where((c, i) => allowed.IndexOf(c) >= 0 && (c != '.' || typed.IndexOf('.') == i)).ToArray());
             if (kept != typed)
             {
                 MessageBoxEx.textBox_copy.Text = kept;

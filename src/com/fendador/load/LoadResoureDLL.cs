@@ -51,12 +51,12 @@ namespace com.fendador.load
             Assemblies.Add(currentAssembly.FullName,null);
             ResolveEventHandler eventHandler = new ResolveEventHandler(AssemblyResolve);
             AppDomain.CurrentDomain.AssemblyResolve += eventHandler;
-            string[] assemblys = currentAssembly.GetManifestResourceNames();
+            string[] resourceNames = currentAssembly.GetManifestResourceNames();
             // Turns the file pattern into an anchored, case-insensitive regex: "." is literal, "*"
             // matches any run and "_" matches any single character, so "*.dll" becomes
             // "^.*\.dll$".
             System.Text.RegularExpressions.Regex reg = new System.Text.RegularExpressions.Regex("^"+pattern.Replace(".","\\.").Replace("*",".*").Replace("_",".")+"$",System.Text.RegularExpressions.RegexOptions.IgnoreCase);
-            foreach (var s in assemblys)
+            foreach (var s in resourceNames)
             {
                 if (reg.IsMatch(s))
                 {
