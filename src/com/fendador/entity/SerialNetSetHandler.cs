@@ -114,8 +114,7 @@ namespace com.fendador.entity {
 												netData.localPort = ByteUtil.Byte2Int(globBuffer.GetBytes(2));
 												netData.remoteAddr = new IPAddress(globBuffer.GetBytes(4));
 												netData.remotePort = ByteUtil.Byte2Int(globBuffer.GetBytes(2));
-												byte[] longData = globBuffer.GetBytes(8);
-												netData.deviceid = ByteUtil.Byte2Long(longData);
+												netData.deviceid = ByteUtil.Byte2Long(globBuffer.GetBytes(8));
 												break;
 											case 6:
 												netData.workMode = globBuffer.GetByte();

@@ -15,8 +15,7 @@ namespace com.fendador.load
         /// </summary>
         static Assembly AssemblyResolve(object sender, ResolveEventArgs args)
         {
-            AssemblyName assemblyInfo = new AssemblyName(args.Name);
-            string fullName = assemblyInfo.FullName;
+            string fullName = new AssemblyName(args.Name).FullName;
             try
             {
                 Assembly result;
@@ -39,8 +38,7 @@ namespace com.fendador.load
         {
             // Frame 1 is the caller, so the resources scanned belong to the assembly that called
             // RegistDLL, not this one.
-            var mb = new System.Diagnostics.StackTrace(0).GetFrame(1).GetMethod();
-            System.Reflection.Assembly currentAssembly = mb.Module.Assembly;
+            System.Reflection.Assembly currentAssembly = new System.Diagnostics.StackTrace(0).GetFrame(1).GetMethod().Module.Assembly;
             // Each calling assembly registers once; a repeat call returns before attaching a
             // second resolve handler.
             if (Assemblies.ContainsKey(currentAssembly.FullName))
@@ -49,8 +47,7 @@ namespace com.fendador.load
             }
             
             Assemblies.Add(currentAssembly.FullName,null);
-            ResolveEventHandler eventHandler = new ResolveEventHandler(AssemblyResolve);
-            AppDomain.CurrentDomain.AssemblyResolve += eventHandler;
+            AppDomain.CurrentDomain.AssemblyResolve += new ResolveEventHandler(AssemblyResolve);
             string[] resourceNames = currentAssembly.GetManifestResourceNames();
             // Turns the file pattern into an anchored, case-insensitive regex: "." is literal, "*"
             // matches any run and "_" matches any single character, so "*.dll" becomes
